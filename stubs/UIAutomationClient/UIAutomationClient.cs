@@ -103,6 +103,18 @@ namespace System.Windows.Automation {
             return found == null ? null : new AutomationElement(found, desktop, CacheRequest.Current);
         }
 
+        /// <summary>
+        /// Two elements are the same when they stand for the same element line (the same ID).
+        /// </summary>
+        public static bool operator ==(AutomationElement left, AutomationElement right) {
+            if ((object)left == null || (object)right == null) return (object)left == (object)right;
+            return left.words[1] == right.words[1];
+        }
+
+        public static bool operator !=(AutomationElement left, AutomationElement right) {
+            return !(left == right);
+        }
+
         internal AutomationElement Parent(CacheRequest request) {
             foreach (string[] words in desktop) {
                 if (words[1] == this.words[2] && this.words[2] != "0") {
