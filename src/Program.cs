@@ -21,17 +21,21 @@ namespace IndependentInput {
             // Reading Handle creates the window handle that PointerDisplay requires.
             if (ui.Handle == IntPtr.Zero) return 1;
             var display = new PointerDisplay(ui);
+            var loop = new ApplicationContext();
             var input = new Thread(delegate() {
                 string line;
                 while ((line = Console.ReadLine()) != null && line.Trim() != "quit") {
                     Run(display, line.Split(new[] { ' ', '\t' },
                         StringSplitOptions.RemoveEmptyEntries));
                 }
-                display.Dispose();
-                ui.BeginInvoke(new MethodInvoker(Application.ExitThread));
+                // Mono's Windows Forms on X11 throws when it destroys a bare NativeWindow such as
+                // the overlay's glow; the display counts as disposed all the same.
+                try { display.Dispose(); }
+                catch (Exception e) { Console.WriteLine(e.GetBaseException().Message); }
+                ui.BeginInvoke(new MethodInvoker(loop.ExitThread));
             }) { IsBackground = true };
             input.Start();
-            Application.Run();
+            Application.Run(loop);
             return 0;
         }
 
