@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -52,14 +53,14 @@ namespace IndependentInput.Tests {
                 List<Call> glide = run.WaitFor(c => Of(c, arrow).Last()["pos"] == "564,464");
                 Assert.True(Of(glide, arrow).Select(call => call["pos"]).Distinct().Count() > 2);
                 // A move of 6 px or less, and one to another window, snaps at once.
-                foreach (string move in new[] { "move 604 504 4100 0x10010",
-                    "move 1200 300 4200 0x20010" }) {
+                string[][] snaps = {
+                    new[] { "move 604 504 4100 0x10010", "568,468" },
+                    new[] { "move 1200 300 4200 0x20010", "1164,264" },
+                };
+                foreach (string[] move in snaps) {
                     int before = Of(run.Trace(), arrow).Count;
-                    run.Send(move);
-                    List<Call> after = Of(run.Trace(), arrow).Skip(before).ToList();
-                    string[] words = move.Split(' ');
-                    Assert.Equal((int.Parse(words[1]) - 36) + "," + (int.Parse(words[2]) - 36),
-                        Assert.Single(after)["pos"]);
+                    run.Send(move[0]);
+                    Assert.Equal(move[1], Assert.Single(Of(run.Trace(), arrow).Skip(before))["pos"]);
                 }
             }
         }
@@ -120,11 +121,12 @@ namespace IndependentInput.Tests {
                 Assert.Equal("False", run.Ask("visible"));
                 List<Call> calls = run.Trace();
                 List<string> windows = ProgramRun.Windows(calls);
-                Assert.Equal("ShowWindow 0", Of(calls, windows[1]).Last().Name + " "
-                    + Of(calls, windows[1]).Last()["command"]);
-                Assert.Equal("ShowWindow 0", Of(calls, windows[2]).Last().Name + " "
-                    + Of(calls, windows[2]).Last()["command"]);
-                System.Threading.Thread.Sleep(300);
+                // The glow, then the halo.
+                foreach (string window in windows.Skip(1)) {
+                    Call last = Of(calls, window).Last();
+                    Assert.Equal("ShowWindow 0", last.Name + " " + last["command"]);
+                }
+                Thread.Sleep(300);
                 Assert.Equal(Of(calls, windows[0]).Count, Of(run.Trace(), windows[0]).Count);
             }
         }
@@ -153,7 +155,8 @@ namespace IndependentInput.Tests {
             using (var run = new ProgramRun()) {
                 run.Send("snap 300 300 4100 0x10010", "snap 2500 300 4100 0x10010",
                     "snap 400 300 4100 0x10010");
-                List<Call> arrow = Of(run.Trace(), run.Trace()[0]["window"]);
+                List<Call> calls = run.Trace();
+                List<Call> arrow = Of(calls, calls[0]["window"]);
                 Assert.Equal(new[] { "264,264 92x93", "2446,246 138x140", "364,264 92x93" },
                     arrow.Where(call => call.Name == "UpdateLayeredWindow")
                         .Select(call => call["pos"] + " " + call["size"]));

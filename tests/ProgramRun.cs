@@ -131,7 +131,8 @@ namespace IndependentInput.Tests {
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Name = words[0];
             foreach (string word in words.Skip(1)) {
-                values[word.Substring(0, word.IndexOf('='))] = word.Substring(word.IndexOf('=') + 1);
+                int equals = word.IndexOf('=');
+                values[word.Substring(0, equals)] = word.Substring(equals + 1);
             }
         }
 
