@@ -8,20 +8,11 @@
  * the three results, only OtherControl lets an inspected click through.
  */
 using System;
-using System.ComponentModel;
 using System.Drawing;
-using System.Drawing.Text;
-using System.Reflection.Emit;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
-using IndependentInput;
 
 namespace IndependentInput {
 internal static class AccessibleTextTarget {

@@ -10,14 +10,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Reflection.Emit;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Windows.Forms;
-using IndependentInput;
 
 namespace IndependentInput {
 /// <summary>
