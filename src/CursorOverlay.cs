@@ -246,11 +246,11 @@ namespace IndependentInput {
                 // Mouse activation is answered with MA_NOACTIVATEANDEAT and hit testing with
                 // HTTRANSPARENT, as in the form's own WndProc, so clicks pass to the windows
                 // below.
-                if (m.Msg == 0x0021) {
+                if (m.Msg == WmMouseActivate) {
                     m.Result = new IntPtr(3);
                     return;
                 }
-                if (m.Msg == 0x0084) {
+                if (m.Msg == WmNcHitTest) {
                     m.Result = new IntPtr(-1);
                     return;
                 }
@@ -312,15 +312,15 @@ namespace IndependentInput {
             if (rescaled) {
                 // The new surface is built before the old one is disposed, so a failed allocation
                 // throws with the previous surface still usable.
-                var replacement = new Surface(new Size((int)Math.Ceiling(92 * pointScale),
-                    (int)Math.Ceiling(93 * pointScale)));
+                var replacement = new Surface(new Size((int)Math.Ceiling(CursorArt.Width * pointScale),
+                    (int)Math.Ceiling(CursorArt.Height * pointScale)));
                 if (surface != null) surface.Dispose();
                 surface = replacement;
                 scale = pointScale;
             }
             hotspot = screenPoint;
-            var windowOrigin = new Point(screenPoint.X - (int)Math.Round(36 * scale),
-                screenPoint.Y - (int)Math.Round(36 * scale));
+            var windowOrigin = new Point(screenPoint.X - (int)Math.Round(CursorArt.HotspotX * scale),
+                screenPoint.Y - (int)Math.Round(CursorArt.HotspotY * scale));
             bool moved = windowOrigin != origin;
             origin = windowOrigin;
             // On first show, the code sets the bounds, paints, then shows the window and raises it
