@@ -95,7 +95,7 @@ internal static class AccessibleTextTarget {
     private static HitKind InspectAutomationHit(int pid, IntPtr root, Point screen) {
         System.Windows.Point point = new System.Windows.Point(screen.X, screen.Y);
         // The raw view with element scope caches just these five properties on each element
-        // fetched while the request is active, so the walk reads walker.Cached instead of querying
+        // fetched while the request is active, so the walk reads element.Cached instead of querying
         // the target process per property.
         System.Windows.Automation.CacheRequest cache = new System.Windows.Automation.CacheRequest {
             TreeFilter = System.Windows.Automation.Automation.RawViewCondition,
@@ -108,10 +108,10 @@ internal static class AccessibleTextTarget {
         using (cache.Activate()) {
             // Must run inside the using block so that the returned element carries the cached
             // properties.
-            System.Windows.Automation.AutomationElement walker = System.Windows.Automation.AutomationElement.FromPoint(point);
+            System.Windows.Automation.AutomationElement element = System.Windows.Automation.AutomationElement.FromPoint(point);
             HitKind observed = HitKind.Unknown;
-            for (int depth = 0; walker != null && depth < MaxAncestorDepth; depth++) {
-                System.Windows.Automation.AutomationElement.AutomationElementInformation info = walker.Cached;
+            for (int depth = 0; element != null && depth < MaxAncestorDepth; depth++) {
+                System.Windows.Automation.AutomationElement.AutomationElementInformation info = element.Cached;
                 // An element from another process means something else covers the point, so the
                 // walk stops with Unknown.
                 if (info.ProcessId != pid) break;
@@ -135,7 +135,7 @@ internal static class AccessibleTextTarget {
                     if (GetAncestor(window, RootAncestor) != root) break;
                 }
                 // Passing the cache keeps the parent's properties cached for the next pass.
-                walker = System.Windows.Automation.TreeWalker.RawViewWalker.GetParent(walker, cache);
+                element = System.Windows.Automation.TreeWalker.RawViewWalker.GetParent(element, cache);
             }
             return HitKind.Unknown;
         }
@@ -172,17 +172,17 @@ internal static class AccessibleTextTarget {
         StringBuilder name = new StringBuilder(128);
         if (GetClassName(hwnd, name, name.Capacity) == 0) throw new InvalidOperationException(
             "无法核对点击所属窗口。没有发送点击。");
-        string wrapper = name.ToString();
-        return wrapper.StartsWith("Chrome_", StringComparison.OrdinalIgnoreCase) ||
-               wrapper.StartsWith("HwndWrapper[", StringComparison.OrdinalIgnoreCase) ||
-               wrapper.Equals("ApplicationFrameWindow", StringComparison.OrdinalIgnoreCase) ||
-               wrapper.Equals("Windows.UI.Core.CoreWindow", StringComparison.OrdinalIgnoreCase) ||
-               wrapper.Equals("WinUIDesktopWin32WindowClass", StringComparison.OrdinalIgnoreCase) ||
-               wrapper.Equals("Microsoft.UI.Content.DesktopChildSiteBridge",
+        string className = name.ToString();
+        return className.StartsWith("Chrome_", StringComparison.OrdinalIgnoreCase) ||
+               className.StartsWith("HwndWrapper[", StringComparison.OrdinalIgnoreCase) ||
+               className.Equals("ApplicationFrameWindow", StringComparison.OrdinalIgnoreCase) ||
+               className.Equals("Windows.UI.Core.CoreWindow", StringComparison.OrdinalIgnoreCase) ||
+               className.Equals("WinUIDesktopWin32WindowClass", StringComparison.OrdinalIgnoreCase) ||
+               className.Equals("Microsoft.UI.Content.DesktopChildSiteBridge",
                               StringComparison.OrdinalIgnoreCase) ||
-               wrapper.Equals("Windows.UI.Composition.DesktopWindowContentBridge",
+               className.Equals("Windows.UI.Composition.DesktopWindowContentBridge",
                               StringComparison.OrdinalIgnoreCase) ||
-               wrapper.Equals("Internet Explorer_Server", StringComparison.OrdinalIgnoreCase);
+               className.Equals("Internet Explorer_Server", StringComparison.OrdinalIgnoreCase);
     }
 }
 } // namespace IndependentInput

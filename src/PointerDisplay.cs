@@ -120,7 +120,7 @@ namespace IndependentInput {
             long now = Stopwatch.GetTimestamp();
             double fromX = screen.X - position.X;
             double fromY = screen.Y - position.Y;
-            double distance = fromX * fromX + fromY * fromY;
+            double distanceSquared = fromX * fromX + fromY * fromY;
             bool sameWindow = overlay.Visible && processId == pid && window == hwnd;
             // A repeated request for the point already being glided to leaves the animation
             // untouched.
@@ -135,8 +135,8 @@ namespace IndependentInput {
                 && sourceX * sourceX + sourceY * sourceY <= 48 * 48;
             lastMoveRequest = now;
             lastRequestedPoint = screen;
-            if (!sameWindow || distance <= DirectDistanceSquared
-                || (chase && distance <= 64 * 64)) {
+            if (!sameWindow || distanceSquared <= DirectDistanceSquared
+                || (chase && distanceSquared <= 64 * 64)) {
                 SnapCore(screen, pid, hwnd);
                 return;
             }
@@ -146,7 +146,7 @@ namespace IndependentInput {
             destination = screen;
             // Glide time grows with distance up to a cap: 200 pixels gives 82 + 24 = 106 ms, and
             // 400 pixels or more gives 130 ms.
-            double milliseconds = chase ? 24 : Math.Min(130, 82 + Math.Sqrt(distance) * 0.12);
+            double milliseconds = chase ? 24 : Math.Min(130, 82 + Math.Sqrt(distanceSquared) * 0.12);
             arrival = now + (long)(milliseconds * Stopwatch.Frequency / 1000);
             timer.Start();
         }
