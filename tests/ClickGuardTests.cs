@@ -1,5 +1,5 @@
 /*
- * The click guard J8, typed into the program as `click PID ROOT CONTROL X Y` on the sample
+ * The click guard, typed into the program as `click PID ROOT CONTROL X Y` on the sample
  * desktop: 0x10010 is a browser window of process 4100 (a listed class) with its page 0x10012,
  * 0x20010 a Notepad window of 4200, and 0x30010 a window of 4300 over the browser's lower right.
  */

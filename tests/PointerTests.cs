@@ -1,5 +1,5 @@
 /*
- * The pointer's jobs, J1 to J7 and the start J9, each typed into the program as a user would and
+ * The pointer's jobs and the program's start, each typed into the program as a user would and
  * read back from the desktop stand-in's trace. The sample desktop has a 96 DPI monitor at the
  * left and a 144 DPI one from x 1920; 0x10010 is a window of process 4100, 0x20010 one of 4200.
  */
